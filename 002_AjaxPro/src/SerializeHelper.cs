@@ -1,8 +1,6 @@
 using System;
 using System.Data;
-using Ufida.T.EAP.ErrorInfo;
 using System.IO;
-using Ufida.T.EAP.DataStruct;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Reflection;
 using System.Web;

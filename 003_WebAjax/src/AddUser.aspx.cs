@@ -13,14 +13,14 @@ namespace WebAjax
         protected void Page_Load(object sender, EventArgs e)
         {
             // This runs on every load, postbacks included.
-            Ajax.Utility.RegisterTypeForAjax(typeof(AddUser));
+            AjaxPro.Utility.RegisterTypeForAjax(typeof(AddUser));
             if (!IsPostBack)
             {
                 
             }
         }
 
-        [Ajax.AjaxMethod(Ajax.HttpSessionStateRequirement.ReadWrite)]
+        [AjaxPro.AjaxMethod(AjaxPro.HttpSessionStateRequirement.ReadWrite)]
         public int addCategory_click(string cateName, string empId)
         {
             // A null argument throws on Length and also ends in the catch, returning 0.
