@@ -46,13 +46,11 @@ namespace AjaxPro.Handler.FileUpload
 		/// </summary>
 		public List<HttpMultipartBoundary> GetBoundaries()
 		{
-			MemoryStream ms = new MemoryStream();
-			data.CopyTo(ms);
 			// A leading CRLF lets the first delimiter be found like the others.
-			byte[] body = new byte[ms.Length + 2];
-			body[0] = 13;
-			body[1] = 10;
-			ms.ToArray().CopyTo(body, 2);
+			MemoryStream ms = new MemoryStream();
+			ms.Write(new byte[] { 13, 10 }, 0, 2);
+			data.CopyTo(ms);
+			byte[] body = ms.ToArray();
 
 			List<HttpMultipartBoundary> parts = new List<HttpMultipartBoundary>();
 			int pos = IndexOf(body, delimiter, 0);
