@@ -110,11 +110,12 @@ namespace AjaxPro
                 sb.AppendFormat("o.{0}=function({1}){{call('{0}',{{{2}}},callback);}};", m.Name, string.Join(",", names.Concat(new[] { "callback" })), string.Join(",", names.Select(p => p + ":" + p)));
             }
             sb.Append("})();");
+            string script = sb.ToString();
             context.Response.ContentType = "application/javascript";
-            context.Response.Write(sb.ToString());
+            context.Response.Write(script);
             if (helper.T3AjaxInfo != null)
             {
-                helper.T3AjaxInfo.RequestBytesOut = Encoding.UTF8.GetByteCount(sb.ToString());
+                helper.T3AjaxInfo.RequestBytesOut = Encoding.UTF8.GetByteCount(script);
             }
             helper.Save();
         }
