@@ -121,9 +121,9 @@ namespace AjaxPro
                     PropertyInfo propInfo = null;
                     try
                     {
-                        // The result of this lookup is not assigned, so propInfo stays null unless
-                        // the lookup throws AmbiguousMatchException.
-                        dtoType.GetProperty(pair.Key, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                        // Without a DTO type, as from the parameterless constructor, propInfo stays
+                        // null and every value is written.
+                        propInfo = dtoType?.GetProperty(pair.Key, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                     }
                     catch(Exception e)
                     {
@@ -544,7 +544,7 @@ namespace AjaxPro
             {
                 if (o is JavaScriptArray)
                 {
-                    return DeserializeArray(o as JavaScriptArray, t);
+                    return DeserializeArray(o as JavaScriptArray, t, dtoName);
                 }
                 throw new NotSupportedException();
             }
@@ -567,7 +567,7 @@ namespace AjaxPro
                     // type name.
                     if (cols[j].ToString().Equals("__DtoName", StringComparison.CurrentCultureIgnoreCase))
                     {
-                        if (!string.IsNullOrWhiteSpace(row[j].ToString()))
+                        if (row[j] != null && !string.IsNullOrWhiteSpace(row[j].ToString()))
                         {
                             dto.WeakTypeDtoName = row[j].ToString();
                         }
@@ -623,7 +623,7 @@ namespace AjaxPro
                             }
 
                         }
-                        else if (temp.PropertyType.IsInterface &&
+                        else if (temp.PropertyType.IsInterface && temp.PropertyType.IsGenericType &&
                             (typeof(IEnumerable)).IsAssignableFrom(temp.PropertyType) &&
                             typeof(DTO).IsAssignableFrom(temp.PropertyType.GetGenericArguments()[0]))
                         {

@@ -118,9 +118,15 @@ namespace AjaxPro
                 var fcm = typeof(System.Web.HttpRuntime).GetProperty("FileChangesMonitor", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public).GetValue(null, null);
                 var _dirMonSubdirs = fcm.GetType().GetField("_dirMonSubdirs", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.IgnoreCase).GetValue(fcm);
                 _dirMonSubdirs.GetType().GetMethod("StopMonitoring", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_dirMonSubdirs, new object[] { });
-                item.Delete();
-                // Monitoring restarts only if Delete succeeded.
-                _dirMonSubdirs.GetType().GetMethod("StartMonitoring", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_dirMonSubdirs, new object[] { });
+                try
+                {
+                    item.Delete();
+                }
+                finally
+                {
+                    // Monitoring restarts whether or not Delete succeeded.
+                    _dirMonSubdirs.GetType().GetMethod("StartMonitoring", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_dirMonSubdirs, new object[] { });
+                }
             }
             foreach (var item in path.GetFiles())
             {

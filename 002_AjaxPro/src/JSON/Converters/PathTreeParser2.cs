@@ -29,6 +29,8 @@ namespace AjaxPro.JSON.Converters
 		private List<char> buf = new List<char>();
         private Stack dtoStack = new Stack();
         private Dictionary<string, object> dynamic = new Dictionary<string, object>();
+        private int autoCloseDTO = 0;//自动关闭DTO
+        private Stack<int> autoCloseSaved = new Stack<int>();
 
         #endregion 字段 属性
 
@@ -131,6 +133,11 @@ namespace AjaxPro.JSON.Converters
                     if (pathDic.ContainsKey(tempPath))
                     {
                         string explicitPath = new string(sw.ToArray());//显示路径
+                        if (explicitPath.StartsWith(".{"))
+                        {
+                            // A repeated prefix given with braces merges what is inside them.
+                            explicitPath = explicitPath.Substring(2, explicitPath.Length - 3);
+                        }
                         string orientedPath = pathDic[tempPath];//原路径
                         if (orientedPath.Equals(tempPath, StringComparison.OrdinalIgnoreCase))
                         {
@@ -214,7 +221,6 @@ namespace AjaxPro.JSON.Converters
             // The root stays at the bottom of the stack; the Count > 1 checks below keep it until
             // ClearBuf closes it.
             dtoStack.Push(this.dto);
-			bool autoCloseDTO = false;//自动关闭DTO
             while (idx < len)
 			{
 				char next = paths[idx];
@@ -244,8 +250,8 @@ namespace AjaxPro.JSON.Converters
 						IList list = ret as IList;
 						sb.Append("[");
 
-						// Leaves idx on the ',' after the detail path; the continue skips idx++ so
-						// the main loop still writes that separator.
+						// Leaves idx on the ',' or '}' after the detail path; the continue skips
+						// idx++ so the main loop still writes that separator or closes the object.
 						string path = GetDetailPath();//获取集合详细path
 						bool first_dtoList = false;
 
@@ -274,11 +280,17 @@ namespace AjaxPro.JSON.Converters
                         sb.Append("{");
 						dtoStack.Push(ret);
 
-                        // Without braces, as in "A.B", this object is closed at the next ',' or
-                        // '}' instead of by a matching '}'.
+                        // Without braces, as in "A.B.C", these objects are closed together at the
+                        // next ',' or '}' instead of by a matching '}'.
                         if (GetNext() != '{')
                         {
-                            autoCloseDTO = true;
+                            autoCloseDTO++;
+                        }
+                        else
+                        {
+                            // A braced object counts its own; the enclosing count resumes at its '}'.
+                            autoCloseSaved.Push(autoCloseDTO);
+                            autoCloseDTO = 0;
                         }
 					}
 				}
@@ -297,14 +309,14 @@ namespace AjaxPro.JSON.Converters
                     {
                         AppendValue();
 
-                        if (autoCloseDTO)
+                        while (autoCloseDTO > 0)
                         {
                             if (dtoStack.Count > 1)
                             {
                                 dtoStack.Pop();
                                 sb.Append("}");
                             }
-                            autoCloseDTO = false;
+                            autoCloseDTO--;
                         }
                         sb.Append(",");
                     }
@@ -319,19 +331,20 @@ namespace AjaxPro.JSON.Converters
                     // Writes the last name inside the braces, which has no ',' after it.
                     AppendValue();
 
-					if (autoCloseDTO)
+					while (autoCloseDTO > 0)
 					{
 						if (dtoStack.Count > 1)
 						{
 							dtoStack.Pop();
 							sb.Append("}");
 						}
-						autoCloseDTO = false;
+						autoCloseDTO--;
 					}
 
 					// Closes the object this '}' belongs to.
 					dtoStack.Pop();
 					sb.Append("}");
+					autoCloseDTO = autoCloseSaved.Pop();
 				}
 				else
 				{
@@ -472,23 +485,24 @@ namespace AjaxPro.JSON.Converters
 			}
 
 			ClearBufRaw();
-			// Removes the last character written, normally the ',' after the previous field. The
-			// ',' or '}' found above is then handled by the main loop, which writes the separator
-			// again or closes the object, so no comma is left before a '}'.
-			if (sb.Length > 1)
+			// Removes the ',' after the previous field. The ',' or '}' found above is then handled
+			// by the main loop, which writes the separator again or closes the object, so no comma
+			// is left before a '}'.
+			if (sb[sb.Length - 1] == ',')
 			{
 				sb.Remove(sb.Length - 1, 1);
 			}
-			else
+			else if (autoCloseDTO == 0 && idx < len && paths[idx] == ',')
 			{
-				// sb holds only the opening '{', so there is nothing to remove; the stop character
-				// is skipped so the object does not begin with a ','.
+				// The object is still empty after its '{', so a stop ',' is skipped and the object
+				// does not begin with a ','. In an unbraced object that ',' closes it, and stays.
 				idx++;
 			}
 		}
 
         /// <summary>
-        /// Collects the path after the '.' up to the ',' at depth 0, braces included. Example:
+        /// Collects the path after the '.' up to the ',' or the enclosing '}' at depth 0, braces
+        /// included. Example:
         /// ".{Code,Name},X" yields "{Code,Name}", whose braces the child Run strips.
         /// </summary>
         private string GetDetailPath()
@@ -518,6 +532,10 @@ namespace AjaxPro.JSON.Converters
                 }
                 else if (paths[i] == '}')
                 {
+                    if (tmpStack.Count == 0)
+                    {
+                        break;
+                    }
                     tmpStack.Pop();
                     buf.Add(paths[i]);
                 }
@@ -622,13 +640,20 @@ namespace AjaxPro.JSON.Converters
 
         private void ClearBuf()
         {
-            if (CheckDynamic())
+            if (GetStackTop() == dto && CheckDynamic())
             {
                 AppendDynamic();
             }
             else
             {
                 AppendValue();
+                // Objects left open by an unbraced path close first, so the dynamic arrays go to
+                // the root.
+                while (dtoStack.Count > 1)
+                {
+                    sb.Append("}");
+                    dtoStack.Pop();
+                }
                 // Separates the last value from the dynamic arrays that follow.
                 if (dynamic.Count>0)
                 {
