@@ -37,5 +37,5 @@ mono_pid=$!
 nginx -c "$tmp/nginx.conf" &
 nginx_pid=$!
 trap 'kill $nginx_pid $mono_pid 2>/dev/null; wait; rm -rf "$tmp"' EXIT INT TERM
-echo "Serving on http://127.0.0.1:$port/ (Msg.ashx?action=add, 003_WebAjax/src/AddUser.aspx)"
+echo "Serving on http://127.0.0.1:$port/ (Msg.ashx?action=add, WebAjax/AddUser.aspx)"
 wait
