@@ -13,7 +13,7 @@ namespace AjaxPro.JSON.Converters
 	/// "Code,Partner.{Name},Details.{Code}" gives
 	/// {"Code":…,"Partner":{"Name":…},"Details":[{"Code":…}]}.
 	/// </summary>
-	public class PathTreeParser2
+	public class PathTreeParser
 	{
         #region 字段 属性
 
@@ -264,7 +264,7 @@ namespace AjaxPro.JSON.Converters
 								sb.Append(",");
 							}
 
-							PathTreeParser2 parser = new PathTreeParser2();
+							PathTreeParser parser = new PathTreeParser();
 							parser.path = path;
 							parser.dto = item;
 							parser.sb = this.sb;
