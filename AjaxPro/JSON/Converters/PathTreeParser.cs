@@ -40,7 +40,7 @@ namespace AjaxPro.JSON.Converters
         /// Merges entries that share the prefix before a '.', so each prefix is emitted once.
         /// Example: "A.B,A.C" becomes "A.{B,C}", and an exact repeat of a plain name is kept once.
         /// </summary>
-        private void RearragePath()
+        private void RearrangePath()
         {
             char[] paths = this.path.ToCharArray();
             int idx = 0;
@@ -214,7 +214,7 @@ namespace AjaxPro.JSON.Converters
 			{
 				this.path = this.path.TrimStart('{').TrimEnd('}');
             }
-            RearragePath();
+            RearrangePath();
             paths = this.path.ToCharArray();
             int len = paths.Length;
 
