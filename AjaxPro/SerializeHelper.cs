@@ -21,8 +21,6 @@ namespace AjaxPro
         {
             string path = AppDomain.CurrentDomain.BaseDirectory;
 
-            DirectoryInfo dir = new DirectoryInfo(path);
-
             if (HostingEnvironment.IsHosted)
             {
                 path = HostingEnvironment.MapPath("~");
@@ -80,15 +78,13 @@ namespace AjaxPro
         public static object DeSerialize(string filePath)
         {
             FileStream fs = null;
-            object obj = null;
             try
             {
                 BinaryFormatter formatter = new BinaryFormatter();
                 // FileShare.Read lets other readers open the same file at once but keeps writers
                 // out.
                 fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-                obj = formatter.Deserialize(fs);
-                return obj;
+                return formatter.Deserialize(fs);
             }
             catch (Exception ex)
             {
