@@ -46,13 +46,13 @@ namespace AjaxPro
             // can never break the request itself.
             try
             {
-                string areaName = SerializeHelper.SerializeRootPath();
+                string reportDataPath = SerializeHelper.SerializeRootPath();
                 // Paths are joined with a backslash, so these file names assume a Windows file
                 // system.
-                myT3AjaxRecordFlagFile = areaName + "\\" + T3AjaxRecordFlagFile;
-                myT3AjaxRecordFlagFile2 = areaName + "\\" + T3AjaxRecordFlagFile2;
-                myT3AjaxRecordInfoFile = areaName + "\\" + T3AjaxRecordInfoFile;
-                myT3AjaxRecordInfoBakFile = areaName + "\\" + T3AjaxRecordInfoBakFile;
+                myT3AjaxRecordFlagFile = reportDataPath + "\\" + T3AjaxRecordFlagFile;
+                myT3AjaxRecordFlagFile2 = reportDataPath + "\\" + T3AjaxRecordFlagFile2;
+                myT3AjaxRecordInfoFile = reportDataPath + "\\" + T3AjaxRecordInfoFile;
+                myT3AjaxRecordInfoBakFile = reportDataPath + "\\" + T3AjaxRecordInfoBakFile;
 
                 // Recording happens only while the first flag file exists; without it t3Info stays
                 // null and Save does nothing.
