@@ -55,14 +55,14 @@ namespace AjaxPro
             sb.Append("[");
             bool firstItem = true;
 
-            foreach (object value2 in list)
+            foreach (object value in list)
             {
                 if (!firstItem)
                 {
                     sb.Append(",");
                 }
                 firstItem = false;
-                JavaScriptSerializer.Serialize(value2, sb);
+                JavaScriptSerializer.Serialize(value, sb);
             }
             sb.Append("]");
         }
@@ -71,7 +71,7 @@ namespace AjaxPro
         /// Columns are the union of keys over all dictionaries, in first-seen order; every row then
         /// has one slot per column.
         /// </summary>
-        private void SerializeTypify(IList<Dictionary<string, object>> dic, StringBuilder sb)
+        private void SerializeTypify(IList<Dictionary<string, object>> rows, StringBuilder sb)
         {
             sb.Append("new ");
             sb.Append(clientType);
@@ -80,32 +80,32 @@ namespace AjaxPro
 
             sb.Append("[");
 
-            bool flag = false;
+            bool hasField = false;
             Dictionary<string, bool> fields = new Dictionary<string, bool>();
 
-            foreach (Dictionary<string, object> dic2 in dic)
+            foreach (Dictionary<string, object> row in rows)
             {
-                foreach (string str in dic2.Keys)
+                foreach (string key in row.Keys)
                 {
-                    if (!fields.ContainsKey(str))
+                    if (!fields.ContainsKey(key))
                     {
-                        if (flag)
+                        if (hasField)
                         {
                             sb.Append(",");
                         }
-                        fields.Add(str, true);
-                        JavaScriptUtil.QuoteString(str, sb);
-                        flag = true;
+                        fields.Add(key, true);
+                        JavaScriptUtil.QuoteString(key, sb);
+                        hasField = true;
                     }
                 }
             }
 
             sb.Append("],[");
-            flag = false;
-            bool flag2 = false;
-            foreach (Dictionary<string, object> dic2 in dic)
+            hasField = false;
+            bool hasRow = false;
+            foreach (Dictionary<string, object> row in rows)
             {
-                if (flag2)
+                if (hasRow)
                 {
                     sb.Append(",");
                 }
@@ -113,11 +113,11 @@ namespace AjaxPro
                 sb.Append("[");                
                 foreach (KeyValuePair<string,bool> pair in fields)
                 {
-                    if (flag)
+                    if (hasField)
                     {
                         sb.Append(",");
                     }
-                    flag = true;
+                    hasField = true;
                     PropertyInfo propInfo = null;
                     try
                     {
@@ -139,27 +139,27 @@ namespace AjaxPro
 
                     // A missing or null value still takes a slot because the comma was already
                     // written; it appears as an empty array slot.
-                    if (dic2.ContainsKey(pair.Key) && dic2[pair.Key] != null)
+                    if (row.ContainsKey(pair.Key) && row[pair.Key] != null)
                     {
                         // Empty strings and DateTime.MinValue are left out like nulls when the
                         // property type is known, keeping the output short.
                         if ((propInfo == null) ||
                             ((((propInfo.PropertyType != typeof(string)) ||
-                            !string.IsNullOrEmpty(dic2[pair.Key].ToString()))
+                            !string.IsNullOrEmpty(row[pair.Key].ToString()))
                             && ((!propInfo.PropertyType.IsValueType) ||
                             (propInfo.PropertyType != typeof(DateTime)) ||
-                            ((DateTime)dic2[pair.Key] != DateTime.MinValue)))))
+                            ((DateTime)row[pair.Key] != DateTime.MinValue)))))
                         {
-                            JavaScriptSerializer.Serialize(dic2[pair.Key], sb);
-                            flag = true;
+                            JavaScriptSerializer.Serialize(row[pair.Key], sb);
+                            hasField = true;
                         }
                     }
                 }
 
                 sb.Append("]");
-                flag2 = true;
+                hasRow = true;
 
-                flag = false;
+                hasField = false;
             }
 
             sb.Append("]).UnTypify()");
@@ -187,19 +187,19 @@ namespace AjaxPro
 
             // Only generic lists whose first type argument is a DTO are accepted; a non-generic
             // IList is rejected.
-            Type[] gargs=o.GetType().GetGenericArguments();
+            Type[] genericArguments=o.GetType().GetGenericArguments();
 
-            if (gargs.Length==0)
+            if (genericArguments.Length==0)
             {
                 throw new NotSupportedException();
             }
 
-            if( !typeof(DTO).IsAssignableFrom(gargs[0]))
+            if( !typeof(DTO).IsAssignableFrom(genericArguments[0]))
             {
                 throw new NotSupportedException();
             }
 
-            string alienTypeName = gargs[0].AssemblyQualifiedName;
+            string elementTypeName = genericArguments[0].AssemblyQualifiedName;
 
             // The first element decides the columns, so later elements of other DTO subtypes are
             // read by name and missing properties leave empty slots.
@@ -222,27 +222,27 @@ namespace AjaxPro
             
             type = first.GetType();
            
-            PropertyInfo[] pis = type.GetProperties();
+            PropertyInfo[] properties = type.GetProperties();
 
-            bool flag = true;
+            bool isFirst = true;
             sb.Append("new ");
 
             sb.Append(clientType);
 
             sb.Append("(");
-            sb.Append(JavaScriptUtil.QuoteString(alienTypeName));
+            sb.Append(JavaScriptUtil.QuoteString(elementTypeName));
             sb.Append(",");
 
             List<string> nameRecord = new List<string>();
             sb.Append("[");
-            foreach(PropertyInfo pi in pis)
+            foreach(PropertyInfo pi in properties)
             {
                 // Properties in the shared NonSerializeProp table or marked AjaxNonSerializable
                 // never become columns.
                 if(!DTOConverter.NonSerializeProp.ContainsKey(pi.Name) &&
                     !pi.IsDefined(typeof(AjaxNonSerializableAttribute),true))
                 {
-                    if (!flag)
+                    if (!isFirst)
                     {
                         sb.Append(",");
                     }
@@ -250,19 +250,19 @@ namespace AjaxPro
                     nameRecord.Add(pi.Name);
 
                     sb.Append(JavaScriptUtil.QuoteString(pi.Name));
-                    flag = false;
+                    isFirst = false;
                 }
             }
             sb.Append("]");
 
-            flag = true;
+            isFirst = true;
 
             sb.Append(",");
             sb.Append("[");
 
             foreach (DTO dto in list)
             {
-                if (!flag)
+                if (!isFirst)
                 {
                     sb.Append(",");
                 }
@@ -331,7 +331,7 @@ namespace AjaxPro
                 }
 
                 sb.Append("]");
-                flag = false;
+                isFirst = false;
             }
             sb.Append("]");
             sb.Append(").UnTypify()");
@@ -342,11 +342,11 @@ namespace AjaxPro
         {
             // Setting the call context value DTOParse to "0" turns off the compact form and writes
             // plain arrays.
-            object obj2 = System.Runtime.Remoting.Messaging.CallContext.GetData("DTOParse");
-            bool flag = true;
-            if ((obj2 != null) && (obj2.ToString() == "0"))
+            object dtoParse = System.Runtime.Remoting.Messaging.CallContext.GetData("DTOParse");
+            bool typify = true;
+            if ((dtoParse != null) && (dtoParse.ToString() == "0"))
             {
-                flag = false;
+                typify = false;
             }
             if (o == null)
             {
@@ -354,7 +354,7 @@ namespace AjaxPro
             }
             else if (o is IList<Dictionary<string, object>>)
             {
-                if (flag)
+                if (typify)
                 {
                     this.SerializeTypify(o as IList<Dictionary<string, object>>, sb);
                 }
@@ -363,7 +363,7 @@ namespace AjaxPro
                     this.SerializeList(o as IList, sb);
                 }
             }
-            else if (flag)
+            else if (typify)
             {
                 this.SerializeListTypify(o, sb);
             }
@@ -378,11 +378,11 @@ namespace AjaxPro
         {
             sb.Append("[");
 
-            bool fe = false;
+            bool hasItem = false;
 
             foreach(DTO dto in list)
             {
-                if(fe)
+                if(hasItem)
                 {
                     sb.Append(",");
                 }
@@ -391,12 +391,12 @@ namespace AjaxPro
                 // path.
                 dto.SetFieldValue("__selected_fields__", s);
 
-                AjaxPro.JSON.Converters.PathTreeParser pp = new AjaxPro.JSON.Converters.PathTreeParser();
-                pp.Dto = dto;
-                pp.Path = s;
-                pp.Sb = sb;
-                pp.Run();
-                fe = true;
+                AjaxPro.JSON.Converters.PathTreeParser parser = new AjaxPro.JSON.Converters.PathTreeParser();
+                parser.Dto = dto;
+                parser.Path = s;
+                parser.Sb = sb;
+                parser.Run();
+                hasItem = true;
             }
 
             sb.Append("]");
@@ -408,18 +408,18 @@ namespace AjaxPro
         /// </summary>
         private string[] GetFields(string p)
         {
-            char[] cc = p.ToCharArray();
+            char[] chars = p.ToCharArray();
 
-            List<string> os = new List<string>();
-            List<string> os1 = new List<string>();
-            Stack sk = new Stack();
+            List<string> groups = new List<string>();
+            List<string> group = new List<string>();
+            Stack braces = new Stack();
 
-            bool fe = true;
+            bool collect = true;
 
-            foreach (char c in cc)
+            foreach (char c in chars)
             {
 
-                if (c == ',' && sk.Count == 0)
+                if (c == ',' && braces.Count == 0)
                 {
 
                     continue;
@@ -427,27 +427,27 @@ namespace AjaxPro
 
                 if (c == '{')
                 {
-                    sk.Push("{");
+                    braces.Push("{");
                 }
                 if (c == '}')
                 {
                     // An unmatched closing brace empties the stack and Pop throws
                     // InvalidOperationException.
-                    sk.Pop();
-                    if (sk.Count == 0)
+                    braces.Pop();
+                    if (braces.Count == 0)
                     {
-                        os.Add(string.Join(string.Empty, os1.ToArray()));
-                        os1.Clear();
+                        groups.Add(string.Join(string.Empty, group.ToArray()));
+                        group.Clear();
                     }
                 }
 
-                if (fe)
+                if (collect)
                 {
-                    os1.Add(c.ToString());
+                    group.Add(c.ToString());
                 }
 
             }
-            return os.ToArray();
+            return groups.ToArray();
         }
 
         private void SerializeSingleCol(object o, string path,StringBuilder sb)
@@ -470,18 +470,18 @@ namespace AjaxPro
             IList list = Activator.CreateInstance(typeof(List<>).MakeGenericType(new Type[] { vt })) as IList;
             for (int i = 0; i < o.Count; ++i)
             {
-                object temp=JavaScriptDeserializer.Deserialize(o[i], vt);
+                object item=JavaScriptDeserializer.Deserialize(o[i], vt);
 
                 if (!string.IsNullOrEmpty(dtoName))
                 {
-                    DTO td = temp as DTO;
+                    DTO td = item as DTO;
                     if(td!=null)
                     {
                         td.WeakTypeDtoName = dtoName;
                     }
                 }
 
-                list.Add(temp);
+                list.Add(item);
             }
 
             return list;
@@ -574,16 +574,16 @@ namespace AjaxPro
                     }
                     else
                     {
-                        PropertyInfo temp = null;
+                        PropertyInfo property = null;
                         try
                         {
-                            temp = vt.GetProperty(cols[j].ToString(), BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
+                            property = vt.GetProperty(cols[j].ToString(), BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
                         }
                         catch (Exception e)
                         {
                             if (e is AmbiguousMatchException)
                             {
-                                temp = vt.GetProperty(cols[j].ToString(), BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase | BindingFlags.DeclaredOnly);
+                                property = vt.GetProperty(cols[j].ToString(), BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase | BindingFlags.DeclaredOnly);
                             }
                             else
                             {
@@ -593,7 +593,7 @@ namespace AjaxPro
 
                         // Columns with no matching property are stored as dynamic fields, typed
                         // from the DTO metadata when a DTO name is known.
-                        if (temp == null)
+                        if (property == null)
                         {
                             if (row[j] != null && row[j].ToString() == "undefined")
                             {
@@ -605,32 +605,32 @@ namespace AjaxPro
                             }
                             else
                             {
-                                System.Collections.Generic.List<object> regetFieldType = DTOConverter.getDtoFieldType(dtoName, fieldName);
-                                Type filedType = regetFieldType[0] as Type;
+                                System.Collections.Generic.List<object> fieldTypeInfo = DTOConverter.getDtoFieldType(dtoName, fieldName);
+                                Type fieldType = fieldTypeInfo[0] as Type;
                                 string dtoClassName = string.Empty;
-                                if (regetFieldType.Count > 1 && !string.IsNullOrEmpty(regetFieldType[1].ToString()))
+                                if (fieldTypeInfo.Count > 1 && !string.IsNullOrEmpty(fieldTypeInfo[1].ToString()))
                                 {
-                                    dtoClassName = regetFieldType[1].ToString();
+                                    dtoClassName = fieldTypeInfo[1].ToString();
                                 }
-                                if (filedType.Name.Equals("DTO"))
+                                if (fieldType.Name.Equals("DTO"))
                                 {
-                                    dto.SetFieldValue(fieldName, new DTOConverter().Deserialize(row[j], filedType, dtoClassName));
+                                    dto.SetFieldValue(fieldName, new DTOConverter().Deserialize(row[j], fieldType, dtoClassName));
                                 }
                                 else
                                 {
-                                    dto.SetFieldValue(fieldName, JavaScriptDeserializer.Deserialize(row[j], filedType));
+                                    dto.SetFieldValue(fieldName, JavaScriptDeserializer.Deserialize(row[j], fieldType));
                                 }
                             }
 
                         }
-                        else if (temp.PropertyType.IsInterface && temp.PropertyType.IsGenericType &&
-                            (typeof(IEnumerable)).IsAssignableFrom(temp.PropertyType) &&
-                            typeof(DTO).IsAssignableFrom(temp.PropertyType.GetGenericArguments()[0]))
+                        else if (property.PropertyType.IsInterface && property.PropertyType.IsGenericType &&
+                            (typeof(IEnumerable)).IsAssignableFrom(property.PropertyType) &&
+                            typeof(DTO).IsAssignableFrom(property.PropertyType.GetGenericArguments()[0]))
                         {
-                            object sss = new DTOCollectionConverter().Deserialize(row[j], temp.PropertyType);
-                            if (temp.CanWrite)
+                            object collection = new DTOCollectionConverter().Deserialize(row[j], property.PropertyType);
+                            if (property.CanWrite)
                             {
-                                temp.SetValue(dto, sss, null);
+                                property.SetValue(dto, collection, null);
                             }
                         }
                         else
@@ -642,7 +642,7 @@ namespace AjaxPro
 
                             //dto.dynamicPropertyValues   使用JavascriptArray类型在添加元素的时候会因为ArrayCollection类型对象
                             //DynamicPropertyValues不存在add方法而出错。这里转换一次，在反序列化完成后设置值
-                            if (temp.Name == "DynamicPropertyValues")
+                            if (property.Name == "DynamicPropertyValues")
                             {
                                 // Values are first gathered into a plain list, and the existing
                                 // values are appended to the incoming array, which is then written
@@ -663,38 +663,38 @@ namespace AjaxPro
                                         }
                                     }
 
-                                    if (temp.CanWrite)
+                                    if (property.CanWrite)
                                     {
                                         foreach (object obj in dto.DynamicPropertyValues)
                                         {
                                             jsa.Add(new JSONParser().GetJSONObject(JavaScriptSerializer.Serialize(obj)));
                                         }
-                                        temp.SetValue(dto, jsa, null);
+                                        property.SetValue(dto, jsa, null);
                                     }
                                 }
                             }
 
-                                object res = JavaScriptDeserializer.Deserialize(row[j], temp.PropertyType);
+                                object res = JavaScriptDeserializer.Deserialize(row[j], property.PropertyType);
 
                                 // A null result for these bookkeeping lists is skipped so the
                                 // values already on the DTO are kept.
-                                if ((temp.Name == "ChangedProperty" || temp.Name == "DynamicPropertyKeys" || temp.Name == "DynamicPropertyValues") && res == null)
+                                if ((property.Name == "ChangedProperty" || property.Name == "DynamicPropertyKeys" || property.Name == "DynamicPropertyValues") && res == null)
                                 {
                                     continue;
                                 }
 
                                 try
                                 {
-                                    if (temp.CanWrite)
+                                    if (property.CanWrite)
                                     {
-                                        if (temp.Name == "DynamicPropertyKeys")
+                                        if (property.Name == "DynamicPropertyKeys")
                                         {
                                             foreach (object obj in dto.DynamicPropertyKeys)
                                             {
                                                 (res as ArrayList).Add(obj);
                                             }
                                         }
-                                        temp.SetValue(dto, res, null);
+                                        property.SetValue(dto, res, null);
                                     }
                                 }
                                 catch(Exception e)
@@ -702,9 +702,9 @@ namespace AjaxPro
                                     // An ArgumentException while setting these three names is
                                     // ignored; any other failure is rethrown.
                                     if (e is ArgumentException &&
-                                        (temp.Name.ToLower() == "dtoclassname" ||
-                                        temp.Name.ToLower() == "aliname" ||
-                                        temp.Name.ToLower() == "isweaktype"))
+                                        (property.Name.ToLower() == "dtoclassname" ||
+                                        property.Name.ToLower() == "aliname" ||
+                                        property.Name.ToLower() == "isweaktype"))
                                     {
                                         continue;
                                     }
