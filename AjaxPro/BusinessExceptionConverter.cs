@@ -50,8 +50,8 @@ namespace AjaxPro
                     // Without an underscore the leading non-digit run is used, e.g. "AP1002" gives
                     // "AP"; an all-digit code gives an empty subsystem, which makes the lookup
                     // throw.
-                    Regex a = new Regex(@"\D*");
-                    resInfo.SubsystemCode = a.Match(errorCode).Value;
+                    Regex leadingNonDigits = new Regex(@"\D*");
+                    resInfo.SubsystemCode = leadingNonDigits.Match(errorCode).Value;
                 }
 
                 string textInfo = GetMultiLanguageText(resInfo.SubsystemCode, exc.ErrorCode);

@@ -13,10 +13,8 @@ namespace AjaxPro
     /// </summary>
     public class DynamicJsonObjectConverter : IJavaScriptConverter
     {
-        // Fields
         private string clientType = "";
 
-        // Methods
         public DynamicJsonObjectConverter()
         {
             this.m_AllowInheritance = true;
@@ -26,11 +24,10 @@ namespace AjaxPro
 
         public override void Serialize(object o, StringBuilder sb)
         {
-            AjaxPro.JSONParser.DynamicJsonObject obj2 = o as AjaxPro.JSONParser.DynamicJsonObject;
+            AjaxPro.JSONParser.DynamicJsonObject dynamicObject = o as AjaxPro.JSONParser.DynamicJsonObject;
             // The object's own ToString output is appended unchanged, so it must already be valid
             // JSON text.
-            string text = obj2.ToString();
-            sb.Append(text);
+            sb.Append(dynamicObject.ToString());
         }
     }
 }
