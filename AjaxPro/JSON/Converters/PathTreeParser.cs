@@ -253,13 +253,13 @@ namespace AjaxPro.JSON.Converters
 						// Leaves idx on the ',' or '}' after the detail path; the continue skips
 						// idx++ so the main loop still writes that separator or closes the object.
 						string path = GetDetailPath();//获取集合详细path
-						bool first_dtoList = false;
+						bool hasItem = false;
 
                         // Every element must be a DTO. Each one is written by its own parser that
                         // shares sb and opens and closes its own braces.
                         foreach (DTO item in list)
 						{
-							if (first_dtoList)
+							if (hasItem)
 							{
 								sb.Append(",");
 							}
@@ -270,7 +270,7 @@ namespace AjaxPro.JSON.Converters
 							parser.sb = this.sb;
 							parser.Run();
 
-							first_dtoList = true;
+							hasItem = true;
 						}
 						sb.Append("]");
 						continue;
